@@ -417,7 +417,7 @@ namespace GridFall.UI
                 phase = Phase.Over;
             }
 
-            sound.Play(engine.Won ? Sfx.Victory : Sfx.GameOver);
+            sound.Play(engine.Won ? Sfx.Win : Sfx.GameOver);
         }
 
         void ConfirmName()
