@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
@@ -47,12 +48,17 @@ namespace GridFall.Tests
             }
         }
 
-        // Paints a frame, as the form hit-tests its last one, then clicks the middle of the row.
-        static void Click(GameForm f, int row, MouseButtons button)
+        static void Paint(GameForm f)
         {
             using (Bitmap b = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
             using (Graphics g = Graphics.FromImage(b))
                 Call(f, "OnPaint", new PaintEventArgs(g, f.ClientRectangle));
+        }
+
+        // Paints a frame, as the form hit-tests its last one, then clicks the middle of the row.
+        static Point Click(GameForm f, int row, MouseButtons button)
+        {
+            Paint(f);
             float scale = (float)Field(f, "viewScale");
             foreach (object hit in (IEnumerable)Field(f, "hits"))
             {
@@ -61,9 +67,10 @@ namespace GridFall.Tests
                 int x = (int)((float)Field(f, "viewX") + (r.X + r.Width / 2) * scale);
                 int y = (int)((float)Field(f, "viewY") + (r.Y + r.Height / 2) * scale);
                 Call(f, "OnMouseDown", new MouseEventArgs(button, 1, x, y, 0));
-                return;
+                return new Point(x, y);
             }
             Assert.Fail("no row " + row + " on screen");
+            return Point.Empty;
         }
 
         static string[] Saved()
@@ -113,6 +120,15 @@ namespace GridFall.Tests
                 Press(f, Keys.Return);                               // MARATHON
                 RunUntil(f, "Running");
                 GameEngine engine = (GameEngine)Field(f, "engine");
+                // The brush cache fills up over a long game; here the ghost's two colours are
+                // the ones that take it past its limit.
+                Paint(f);
+                var brushes = (Dictionary<int, SolidBrush>)Field(f, "brushes");
+                Color c = ((Theme)Field(f, "theme")).Blocks[engine.CurType];
+                brushes.Remove(Color.FromArgb(170, c).ToArgb());
+                brushes.Remove(Color.FromArgb(40, c).ToArgb());
+                for (int i = 0; brushes.Count < 6000; i++) brushes[i] = new SolidBrush(Color.FromArgb(i));
+                Paint(f);
                 for (int i = 0; i < 100 && engine.State != EngineState.Finished; i++) Press(f, Keys.Space);
                 RunUntil(f, "NameEntry");
                 Type(f, "amy");                                      // M is a letter here, not mute
@@ -235,7 +251,10 @@ namespace GridFall.Tests
                 Assert.Contains("volume=7", Saved());
                 Click(f, 3, MouseButtons.Left);                      // ghost off
                 Assert.Contains("ghost=0", Saved());
-                Click(f, 10, MouseButtons.Left);                     // Back
+                Point back = Click(f, 10, MouseButtons.Left);        // Back
+                // The pointer moves on before the menu is painted: the menu has no row 10.
+                Call(f, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, back.X, back.Y + 1, 0));
+                Assert.Equal("Menu", Field(f, "scene").ToString());
 
                 Click(f, 5, MouseButtons.Left);                      // HIGH SCORES
                 Assert.Equal("Scores", Field(f, "scene").ToString());

@@ -678,6 +678,9 @@ namespace GridFall.UI
                     if (dir != 0) return;
                     save.Save();
                     scene = Scene.Menu;
+                    // The option rows are hit-tested until the menu is painted, and the menu has
+                    // fewer rows.
+                    hits.Clear();
                     sound.Play(Sfx.MenuSelect);
                     return;
             }
@@ -879,6 +882,7 @@ namespace GridFall.UI
                     resetArmed = false;
                     save.Save();
                     scene = Scene.Menu;
+                    hits.Clear();
                     sound.Play(Sfx.MenuSelect);
                     break;
             }
@@ -2064,6 +2068,9 @@ namespace GridFall.UI
                             int t = Math.Max(1, cell / 12);
                             SolidBrush bright = Br(Fade(c, 170));
                             SolidBrush fill = Br(Fade(c, 40));
+                            // Fetching fill can empty the brush cache and dispose bright, so
+                            // bright is fetched again.
+                            bright = Br(Fade(c, 170));
                             for (int i = 0; i < 8; i += 2)
                             {
                                 int y = gy + cells[i + 1];
