@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 using GridFall.Engine;
 
 namespace GridFall.Data

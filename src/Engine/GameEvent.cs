@@ -1,8 +1,3 @@
-using System;
-using System.Drawing.Drawing2D;
-using System.Media;
-using System.Windows.Forms;
-
 namespace GridFall.Engine
 {
     // ------------------------------------------------------------ //
