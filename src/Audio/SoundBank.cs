@@ -35,8 +35,8 @@ namespace GridFall.Audio
         /// There is one slot per Sfx value, indexed by the enum value, which is also the index used
         /// for Priority and lengthMs.
         /// </summary>
-        readonly SoundPlayer[] players = new SoundPlayer[21];
-        readonly MemoryStream[] streams = new MemoryStream[21];
+        readonly SoundPlayer[] players = new SoundPlayer[(int)Sfx.Total];
+        readonly MemoryStream[] streams = new MemoryStream[(int)Sfx.Total];
 
         // Every effect is queued and only the most important one is played, so
         // a burst of simultaneous events cannot overlap into noise. A line clear
@@ -48,7 +48,7 @@ namespace GridFall.Audio
         /// </summary>
         readonly Stopwatch clock = Stopwatch.StartNew();
         static readonly int[] Priority = BuildPriorities();
-        readonly int[] lengthMs = new int[21];
+        readonly int[] lengthMs = new int[(int)Sfx.Total];
         int busyPriority;
 
         public bool Enabled = true;
@@ -66,7 +66,7 @@ namespace GridFall.Audio
         /// </summary>
         static int[] BuildPriorities()
         {
-            int[] p = new int[21];
+            int[] p = new int[(int)Sfx.Total];
             p[(int)Sfx.Move] = 1;
             p[(int)Sfx.MenuMove] = 1;
             p[(int)Sfx.Rotate] = 2;
@@ -105,7 +105,7 @@ namespace GridFall.Audio
             float gain = (float)Math.Pow(volume / 10.0, 1.6);
             try
             {
-                for (int i = 0; i < (int)Sfx.Win + 1; i++)
+                for (int i = 0; i < (int)Sfx.Total; i++)
                 {
                     float[] pcm = Synthesize((Sfx)i);
                     // This is the effect length in whole ms. Example: 22050 samples at 22050 Hz

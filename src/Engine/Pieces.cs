@@ -30,8 +30,8 @@ namespace GridFall.Engine
 
         private static int[][][] BuildCells()
         {
-            var table = new int[7][][];
-            for (int t = 0; t < 7; t++)
+            var table = new int[Count][][];
+            for (int t = 0; t < Count; t++)
             {
                 table[t] = new int[4][];
                 int box = BoxSizes[t];

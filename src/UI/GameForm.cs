@@ -806,7 +806,7 @@ namespace GridFall.UI
 
             if (nameUntouched) { nameBuffer = ""; nameUntouched = false; }
             // Names stop at 12 characters.
-            if (nameBuffer.Length >= 12) return;
+            if (nameBuffer.Length >= SaveData.MaxNameLength) return;
 
             nameBuffer += char.ToUpperInvariant(c);
             sound.Play(Sfx.MenuMove);
@@ -857,7 +857,7 @@ namespace GridFall.UI
 
             // Rows 0 to 4 match the GameMode values in order, so the index is cast straight to the
             // mode.
-            if (i >= 0 && i < 5)
+            if (i >= 0 && i < SaveData.ModeCount)
             {
                 save.Save();
                 StartGame((GameMode)i);
@@ -894,12 +894,12 @@ namespace GridFall.UI
             {
                 case Keys.Left:  case Keys.Up:
                     // There are five tables, one per mode, and the mode choice wraps both ways.
-                    scoresMode = Wrap(scoresMode - 1, 5);
+                    scoresMode = Wrap(scoresMode - 1, SaveData.ModeCount);
                     sound.Play(Sfx.MenuMove);
                     break;
 
                 case Keys.Right: case Keys.Down: case Keys.Tab:
-                    scoresMode = Wrap(scoresMode + 1, 5);
+                    scoresMode = Wrap(scoresMode + 1, SaveData.ModeCount);
                     sound.Play(Sfx.MenuMove);
                     break;
 
@@ -1443,7 +1443,7 @@ namespace GridFall.UI
 
             foreach (int row in rows)
             {
-                for (int x = 0; x < 10; x++)
+                for (int x = 0; x < GameEngine.Width; x++)
                 {
                     int type = engine.Board[x, row];
                     // Board values 1 to 8 are block types, mapped to Blocks[type - 1]. Anything
@@ -1459,7 +1459,7 @@ namespace GridFall.UI
                         pa.X = BoardX + (x + (float)rng.NextDouble()) * CellL;
                         // Board row 20 is the top of the well, so row - 20 turns a board row into
                         // a canvas row.
-                        pa.Y = BoardY + (row - 20 + (float)rng.NextDouble()) * CellL;
+                        pa.Y = BoardY + (row - GameEngine.HiddenRows + (float)rng.NextDouble()) * CellL;
                         pa.VX = ((float)rng.NextDouble() - 0.5f) * 420f;
                         // Particles always start moving upward, at 40 to 360 px/s. The 900 px/s²
                         // gravity in UpdateEffects then pulls them back down.
@@ -1541,7 +1541,7 @@ namespace GridFall.UI
             // Bigger pieces fall faster and are more opaque, which gives a sense of depth. A
             // 14-pixel piece falls at 40 to 60 px/s with alpha 23.
             p.Speed = 18f + p.Cell * 1.6f + (float)rng.NextDouble() * 20f;
-            p.Type = rng.Next(7);
+            p.Type = rng.Next(Pieces.Count);
             p.Rot = rng.Next(4);
             p.Alpha = 14 + (int)(p.Cell * 0.7f);
             return p;
@@ -1681,7 +1681,7 @@ namespace GridFall.UI
             //  The seven block colours, drawn as a line above the logo.
             float step = 46;
             float sx = 640 - step * 3.5f;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < Pieces.Count; i++)
                 FillRounded(g, theme.Blocks[i], sx + i * step + 3, 146, step - 6, 7, 3.5f);
 
             Txt(g, "A FALLING-BLOCK PUZZLE GAME", 15, true, theme.Dim, 640, 164, 0);
@@ -1700,7 +1700,7 @@ namespace GridFall.UI
             g.DrawString(MenuBlurbs[menuIndex], Fnt(18, false), Br(theme.Text),
                 new RectangleF(px + 28, py + 72, pw - 56, 100), sfWrap);
 
-            if (menuIndex <= 4)
+            if (menuIndex < SaveData.ModeCount)
             {
                 GameMode m = (GameMode)menuIndex;
                 Txt(g, "BEST RESULTS", 13, true, theme.Dim, px + 28, py + 186, -1);
@@ -1780,7 +1780,7 @@ namespace GridFall.UI
 
             List<ScoreEntry> entries = save.Scores[scoresMode];
             // Eight rows are always drawn; rows with no result show a dash.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SaveData.MaxScores; i++)
             {
                 float ry = py + 52 + i * 48;
                 if (i % 2 == 0) FillRounded(g, Fade(theme.PanelEdge, 70), px + 16, ry - 4f, pw - 32, 44, 8f);
@@ -1869,14 +1869,14 @@ namespace GridFall.UI
                 case GameMode.Sprint:
                     statLabels[0] = "TIME"; statValues[0] = time;
                     // Sprint finishes at 40 lines, so the count stops at 0.
-                    statLabels[1] = "LINES LEFT"; statValues[1] = Math.Max(0, 40 - e.Lines).ToString();
+                    statLabels[1] = "LINES LEFT"; statValues[1] = Math.Max(0, GameEngine.SprintGoal - e.Lines).ToString();
                     statLabels[2] = "PIECES"; statValues[2] = e.PiecesPlaced.ToString();
                     statLabels[3] = "SCORE"; statValues[3] = score;
                     break;
                 case GameMode.Ultra:
                     statLabels[0] = "SCORE"; statValues[0] = score;
                     // Ultra lasts 180000 ms (3:00). TimeText shows 0:00.00 once it has run out.
-                    statLabels[1] = "TIME LEFT"; statValues[1] = TimeText(180000 - e.TimeMs);
+                    statLabels[1] = "TIME LEFT"; statValues[1] = TimeText(GameEngine.UltraDurationMs - e.TimeMs);
                     statLabels[2] = "LEVEL"; statValues[2] = e.Level.ToString();
                     statLabels[3] = "LINES"; statValues[3] = e.Lines.ToString();
                     break;
@@ -1889,7 +1889,7 @@ namespace GridFall.UI
                 case GameMode.Master:
                     statLabels[0] = "SCORE"; statValues[0] = score;
                     statLabels[1] = "LEVEL"; statValues[1] = e.Level + " / 20";
-                    statLabels[2] = "LINES"; statValues[2] = e.Lines + " / " + 200;
+                    statLabels[2] = "LINES"; statValues[2] = e.Lines + " / " + GameEngine.MasterGoal;
                     statLabels[3] = "TIME"; statValues[3] = time;
                     break;
                 default:
@@ -1963,7 +1963,7 @@ namespace GridFall.UI
             // scale of 0.78125, cell = floor(23.4) = 23 and the board is 230 pixels wide. The
             // 4-pixel floor keeps a tiny window drawable.
             int cell = Math.Max(4, (int)Math.Floor(CellL * vs));
-            int bw = cell * 10, bh = cell * 20;
+            int bw = cell * GameEngine.Width, bh = cell * GameEngine.VisibleRows;
             // The board is centred inside its 300 x 600 canvas slot, because rounding the cell
             // down leaves it a little narrower. At 0.78125 the slot is 234.4 pixels wide, so the
             // board shifts right by about 2 pixels.
@@ -1974,11 +1974,11 @@ namespace GridFall.UI
             int border = Math.Max(2, (int)Math.Round(5 * vs));
 
             //  High stacks start to glow, as a warning.
-            int top = 40;
+            int top = GameEngine.Height;
             // The board has 40 rows; rows 20 to 39 are the visible well. The scan starts at 18 so
             // blocks just above the well count too. top stays 40 when the stack is empty.
-            for (int y = 18; y < 40 && top == 40; y++)
-                for (int x = 0; x < 10; x++)
+            for (int y = 18; y < GameEngine.Height && top == GameEngine.Height; y++)
+                for (int x = 0; x < GameEngine.Width; x++)
                     if (e.Board[x, y] != 0) { top = y; break; }
 
             Color edge = theme.PanelEdge;
@@ -1998,8 +1998,8 @@ namespace GridFall.UI
             if (save.Grid && cell >= 8)
             {
                 SolidBrush gridB = Br(theme.Grid);
-                for (int x = 1; x < 10; x++) g.FillRectangle(gridB, bx + x * cell, by, 1, bh);
-                for (int y = 1; y < 20; y++) g.FillRectangle(gridB, bx, by + y * cell, bw, 1);
+                for (int x = 1; x < GameEngine.Width; x++) g.FillRectangle(gridB, bx + x * cell, by, 1, bh);
+                for (int y = 1; y < GameEngine.VisibleRows; y++) g.FillRectangle(gridB, bx, by + y * cell, bw, 1);
             }
 
             // While paused, the board contents and previews are hidden and only the empty well is
@@ -2012,13 +2012,13 @@ namespace GridFall.UI
                     Trail tr = trails[i];
                     // A trail is cut at the top of the well and is dropped if nothing of it is
                     // left inside.
-                    int from = Math.Max(tr.RowTop, 20);
+                    int from = Math.Max(tr.RowTop, GameEngine.HiddenRows);
                     if (tr.RowBottom <= from) continue;
                     // Trail Life goes from 1 to 0 over 220 ms (see UpdateEffects), so alpha fades
                     // from 70 to 0.
                     int al = (int)(70 * tr.Life);
                     g.FillRectangle(Br(Fade(DarkTheme ? Color.White : theme.Accent, al)),
-                        bx + tr.Col * cell, by + (from - 20) * cell, cell, (tr.RowBottom - from) * cell);
+                        bx + tr.Col * cell, by + (from - GameEngine.HiddenRows) * cell, cell, (tr.RowBottom - from) * cell);
                 }
 
                 //  Locked stack, with cleared rows flashing then collapsing.
@@ -2026,14 +2026,14 @@ namespace GridFall.UI
                 int[] clearing = e.ClearingRows;
                 // Rows 18 and 19 get a negative screen offset (y - 20 < 0). Blocks there are drawn
                 // just above the well, so a piece sticking out of the top still shows.
-                for (int y = 18; y < 40; y++)
+                for (int y = 18; y < GameEngine.Height; y++)
                 {
                     bool isClearing = clearing.Length > 0 && Array.IndexOf(clearing, y) >= 0;
                     // A clearing row fades out as ClearProgress goes from 0 to 1.
                     int rowAlpha = isClearing ? (int)(255 * (1 - cp)) : 255;
-                    int dy = by + (y - 20) * cell;
+                    int dy = by + (y - GameEngine.HiddenRows) * cell;
 
-                    for (int x = 0; x < 10; x++)
+                    for (int x = 0; x < GameEngine.Width; x++)
                     {
                         int t = e.Board[x, y];
                         if (t == 0) continue;
@@ -2076,9 +2076,9 @@ namespace GridFall.UI
                                 int y = gy + cells[i + 1];
                                 // Outline cells above the well are skipped. The live piece below
                                 // still draws from row 18.
-                                if (y < 20) continue;
+                                if (y < GameEngine.HiddenRows) continue;
                                 int dx = bx + (e.CurX + cells[i]) * cell;
-                                int dy2 = by + (y - 20) * cell;
+                                int dy2 = by + (y - GameEngine.HiddenRows) * cell;
                                 g.FillRectangle(fill, dx + 1, dy2 + 1, cell - 2, cell - 2);
                                 g.FillRectangle(bright, dx + 1, dy2 + 1, cell - 2, t);
                                 g.FillRectangle(bright, dx + 1, dy2 + cell - 1 - t, cell - 2, t);
@@ -2092,7 +2092,7 @@ namespace GridFall.UI
                     {
                         int y = e.CurY + cells[i + 1];
                         if (y < 18) continue;
-                        Block(g, bx + (e.CurX + cells[i]) * cell, by + (y - 20) * cell, cell, c, 255);
+                        Block(g, bx + (e.CurX + cells[i]) * cell, by + (y - GameEngine.HiddenRows) * cell, cell, c, 255);
                     }
                 }
 
@@ -2110,7 +2110,7 @@ namespace GridFall.UI
                         // A locked cell that was already cleared away is empty on the board, so
                         // nothing is flashed there.
                         if (e.Board[flashCells[i], y] == 0) continue;   //  block already cleared
-                        g.FillRectangle(b, bx + flashCells[i] * cell, by + (y - 20) * cell, cell, cell);
+                        g.FillRectangle(b, bx + flashCells[i] * cell, by + (y - GameEngine.HiddenRows) * cell, cell, cell);
                     }
                 }
 
@@ -2129,7 +2129,7 @@ namespace GridFall.UI
                     MiniPiece(g, e.HoldType, 0, LeftX + SideW / 2f, 176, 24, e.HoldUsed ? 90 : 255);
 
                 //  Next queue
-                for (int i = 0; i < 5 && i < e.Next.Count; i++)
+                for (int i = 0; i < GameEngine.NextCount && i < e.Next.Count; i++)
                     MiniPiece(g, e.Next[i], 0, RightX + SideW / 2f, 174 + i * 76, (i == 0) ? 24 : 19, 255);
             }
 
