@@ -133,9 +133,9 @@ namespace GridFall.Engine
             switch (Mode)
             {
                 case GameMode.Sprint: return 1;
-                case GameMode.Master: return Math.Min(20, 1 + Lines / Width);
+                case GameMode.Master: return Math.Min(20, 1 + Lines / 10);
                 case GameMode.Survival: return Math.Min(20, 1 + (int)(TimeMs / 30000));
-                default: return Math.Min(MaxLevel, StartLevel + Lines / Width);
+                default: return Math.Min(MaxLevel, StartLevel + Lines / 10);
             }
         }
 
@@ -499,7 +499,7 @@ namespace GridFall.Engine
                 Board[x, y] = CurType + 1;
                 // Lock-out: if every cell lies in rows 0-19 (above the visible field), the game
                 // ends unless lines clear.
-                if (y >= VisibleRows) lockOut = false;
+                if (y >= HiddenRows) lockOut = false;
             }
             HasPiece = false;
             PiecesPlaced++;

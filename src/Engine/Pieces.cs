@@ -58,7 +58,7 @@ namespace GridFall.Engine
         }
 
         // SRS kick tables with the y axis pointing down. Source-style data has
-        // its rows for -y, negate yies to match our coordinate system.
+        // its rows for -y, negate the y values to match our coordinate system.
         private static readonly int[][] KickSourceStandard = {
             new[] { 0,0, -1,0, -1,1, 0,-2, -1,-2 }, // 0 -> R
             new[] { 0,0,  1,0,  1,1, 0,-2,  1,-2 }, // 0 -> L

@@ -626,9 +626,9 @@ namespace GridFall.UI
                     break;
 
                 case 1:
-                    // With OptionCount = 11, the wrap gives the 11 values 0 to 10, so 10 goes back
-                    // to 0. The arrow keys instead stop at 0 and 10.
-                    if (forwardOnly) save.Volume = Wrap(save.Volume + 1, OptionCount);
+                    // The wrap over 11 values gives 0 to 10, so 10 goes back to 0. The arrow keys
+                    // instead stop at 0 and 10.
+                    if (forwardOnly) save.Volume = Wrap(save.Volume + 1, 11);
                     else             save.Volume = Clamp(save.Volume + step, 0, 10);
                     sound.SetVolume(save.Volume);
                     break;
@@ -1761,7 +1761,7 @@ namespace GridFall.UI
             GameMode mode = (GameMode)scoresMode;
             Txt(g, "‹     " + ModeNames[scoresMode] + "     ›", 28, true, theme.Accent, 640, 124, 0);
 
-            float px = SideW, py = 180, pw = 840, ph = 450;
+            float px = 220, py = 180, pw = 840, ph = 450;
             PanelBox(g, px, py, pw, ph);
 
             bool byTime = (mode == GameMode.Sprint || mode == GameMode.Survival);
@@ -1809,8 +1809,8 @@ namespace GridFall.UI
             DrawTitle(g, "HOW TO PLAY", 34, 48);
 
             //  Left: controls.
-            float lx = 90, ly = 116, lw = 500, y = 548;
-            PanelBox(g, lx, ly, lw, y);
+            float lx = 90, ly = 116, lw = 500, lh = 548;
+            PanelBox(g, lx, ly, lw, lh);
             Txt(g, "CONTROLS", 15, true, theme.Accent, lx + 28, ly + 20, -1);
 
             string[] keys = { "←  →", "↓", "Space", "↑  or  X", "Z  or  Ctrl", "A", "C  or  Shift", "P  or  Esc", "M", "F11" };
@@ -1827,7 +1827,7 @@ namespace GridFall.UI
 
             //  Right: scoring reference.
             float rx = 620, rw = 570;
-            PanelBox(g, rx, ly, rw, y);
+            PanelBox(g, rx, ly, rw, lh);
             Txt(g, "THE GOAL", 15, true, theme.Accent, rx + 28, ly + 20, -1);
             g.DrawString("Fit the falling pieces together to fill complete rows. Full rows vanish and score points. The game ends when the stack reaches the top.",
                 Fnt(17, false), Br(theme.Text), new RectangleF(rx + 28, ly + 46, rw - 56, 80), sfWrap);
@@ -2287,7 +2287,7 @@ namespace GridFall.UI
             }
 
             for (int i = 0; i < OverLabels.Length; i++)
-                ListItem(g, OverLabels[i], null, x + 110, by + 70 + i * 56, w - SideW, 52, i == overIndex, i, 22);
+                ListItem(g, OverLabels[i], null, x + 110, by + 70 + i * 56, w - 220, 52, i == overIndex, i, 22);
 
             DrawFooter(g, "R  Play again        Esc  Main menu");
         }
